@@ -30,6 +30,8 @@ namespace PokerWaitList
             {
                 await Task.Delay(750);
                 if (cloudClosed) break;
+                // A command still in the journal goes out now: an open dialog holds back the timed sync.
+                if (journal.Commands.Any(c => Codec.S(c, "requestId") == requestId)) await CloudTick(true);
                 // A null or non-list reply is treated as empty, so a failed fetch just waits for
                 // the next poll rather than ending the wait.
                 var list = await CloudApi("/commands?limit=200", null, null, default(System.Threading.CancellationToken)) as List<object>;

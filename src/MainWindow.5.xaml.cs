@@ -518,6 +518,65 @@ namespace PokerWaitList
             return accepting != null && accepting.Paused && !accepting.KeepOpen.Contains(listKey);
         }
 
+        /// <summary>Shows the accepting state on the header button, once InitializeAccepting made it.</summary>
+        private void ApplyAccepting()
+        {
+            if (acceptingButton != null && accepting != null)
+            {
+                var label = (TextBlock)((StackPanel)acceptingButton.Content).Children[1];
+                label.Text = accepting.Paused ? "Reopen" : "Stop accepting";
+                acceptingButton.ToolTip = ParticipantTerms.Format(accepting.Paused
+                    ? "Take players from the app again" : "Stop taking players from the app");
+            }
+            UpdateAcceptingStatus();
+        }
+
+        private bool AnyListAccepting()
+        {
+            return AcceptingGrids().Any(pair => !NotAccepting(pair.Key));
+        }
+
+        /// <summary>
+        /// Asks which shown lists keep accepting and which to clear before pausing. Cancel returns
+        /// false and changes nothing.
+        /// </summary>
+        private bool PickClosedLists(List<string> starting, out bool tellPhones)
+        {
+            var w = new Window { Title = "Stop accepting", Owner = this, SizeToContent = SizeToContent.WidthAndHeight, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            var panel = new StackPanel { Margin = new Thickness(22) };
+            panel.Children.Add(new TextBlock { Text = ParticipantTerms.Format("Stop taking players from the app. Choose the lists that keep accepting, and any to clear now."), TextWrapping = TextWrapping.Wrap, MaxWidth = 460, Margin = new Thickness(0, 0, 0, 12) });
+            var choices = new List<Tuple<string, CheckBox, CheckBox>>();
+            foreach (var pair in AcceptingGrids().Where(pair => pair.Value != null && pair.Value.Visibility == Visibility.Visible))
+            {
+                var keep = new CheckBox { Content = "Keep accepting", IsChecked = accepting.KeepOpen.Contains(pair.Key), Margin = new Thickness(0, 0, 16, 0) };
+                var clear = new CheckBox { Content = "Clear now" };
+                var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
+                row.Children.Add(new TextBlock { Text = ListTitle(pair.Value), Width = 200 });
+                row.Children.Add(keep);
+                row.Children.Add(clear);
+                panel.Children.Add(row);
+                choices.Add(Tuple.Create(pair.Key, keep, clear));
+            }
+            var phones = new CheckBox { Content = ParticipantTerms.Format("Also remove them from players' phones"), Margin = new Thickness(0, 12, 0, 0),
+                Visibility = cloud != null && cloud.Enabled ? Visibility.Visible : Visibility.Collapsed };
+            panel.Children.Add(phones);
+            var ok = new Button { Content = "OK", IsDefault = true, Padding = new Thickness(22, 6, 22, 6) };
+            var cancel = new Button { Content = "Cancel", IsCancel = true, Padding = new Thickness(22, 6, 22, 6), Margin = new Thickness(0, 0, 12, 0) };
+            ok.Click += delegate { w.DialogResult = true; };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 20, 0, 0) };
+            buttons.Children.Add(cancel);
+            buttons.Children.Add(ok);
+            panel.Children.Add(buttons);
+            w.Content = panel;
+            CompanionWindowStyle.Apply(w);
+            tellPhones = false;
+            if (w.ShowDialog() != true) return false;
+            accepting.KeepOpen = choices.Where(c => c.Item2.IsChecked == true).Select(c => c.Item1).ToList();
+            starting.AddRange(choices.Where(c => c.Item3.IsChecked == true).Select(c => c.Item1));
+            tellPhones = phones.Visibility == Visibility.Visible && phones.IsChecked == true;
+            return true;
+        }
+
         private IEnumerable<KeyValuePair<string, DataGrid>> AcceptingGrids()
         {
             yield return new KeyValuePair<string, DataGrid>("list-1", dataGrid1);
@@ -575,7 +634,7 @@ namespace PokerWaitList
         /// </summary>
         private void ClearLists(ICollection<string> keys, bool tellPhones)
         {
-            var tables = new[] { SessionData.First.CallList12, SessionData.Second.CallList25, SessionData.Third.CallListRXR };
+            var tables = new DataTable[] { SessionData.First.CallList12, SessionData.Second.CallList25, SessionData.Third.CallListRXR };
             var extras = AdditionalTables.Where(table => keys.Contains("extra-" + table.Id)).ToList();
             if (tellPhones && journal != null)
             {

@@ -14,6 +14,11 @@ namespace PokerWaitList
   /// </summary>
   public partial class MainWindow : Window
   {
+    DataSet1 LoadDataSet()
+    {
+      return SessionData.Settings;
+    }
+
     private void Window_Loaded(object sender, RoutedEventArgs e)
     {
       // The update check is queued at ApplicationIdle so it runs only after the window has loaded

@@ -379,6 +379,24 @@ namespace PokerWaitList
             if (!await CommandAccepted(id)) throw new Exception("Could not reach the companion service. The change is saved and will be sent when it reconnects.");
         }
 
+        // The operator's answer to a phone request, sent from the requests window (owner).
+        async Task SendOperatorCommand(Window owner, string command, string entryId)
+        {
+            try
+            {
+                if (cloud == null || !cloud.Enabled || journal == null) throw new Exception(ParticipantTerms.Format("Enable the player companion first."));
+                string id = Enqueue(command, entryId);
+                Codec.Write(JournalFile, journal);
+                bool accepted = false;
+                await WaitForCloud(owner, async () => accepted = await CommandAccepted(id));
+                if (!accepted) throw new Exception("Could not reach the companion service. The change is saved and will be sent when it reconnects.");
+                // Closed before the sync, which leaves the lists alone while a dialog is open.
+                owner.Close();
+                await CloudTick(true);
+            }
+            catch (Exception ex) { AppAlert.Show(owner, ex.Message); }
+        }
+
         // A small overlay keeps the main operator buttons at their original
         // size while making waiting approvals noticeable.
         void AddRequestBadge(Button button)

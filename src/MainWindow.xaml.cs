@@ -64,6 +64,26 @@ namespace PokerWaitList {
     bool cursorParked;
     int WaitTime;
     DispatcherTimer scrollTimer;
+    // Window_Loaded turns these off for hidden lists and when players stay until removed.
+    bool Game1Visible = true, Game2Visible = true, Game3Visible = true;
+    bool AutoDelete = true;
+    DispatcherTimer dispatcherTimer = new DispatcherTimer();
+    DateTime tableScrollResumeAt;
+    public List<AdditionalTable> AdditionalTables = new List<AdditionalTable>();
+    Dictionary<AdditionalTable, DataGrid> additionalGrids = new Dictionary<AdditionalTable, DataGrid>();
+    Dictionary<AdditionalTable, TextBlock> additionalCounters = new Dictionary<AdditionalTable, TextBlock>();
+    List<HeldRemoval> heldRemovals = new List<HeldRemoval>();
+    Dictionary<DataGridColumn, double> listBaseWidth = new Dictionary<DataGridColumn, double>();
+    Dictionary<DataGrid, double> listBaseFont = new Dictionary<DataGrid, double>();
+    Dictionary<DataGrid, double> listBaseHeader = new Dictionary<DataGrid, double>();
+    Dictionary<DataGrid, double> listHeaderScale = new Dictionary<DataGrid, double>();
+    Dictionary<DataGrid, string> listFitKey = new Dictionary<DataGrid, string>();
+    Dictionary<DataGrid, string> keptSelection = new Dictionary<DataGrid, string>();
+    Dictionary<ColumnDefinition, double> listBaseWeight = new Dictionary<ColumnDefinition, double>();
+    Dictionary<DataGridTextColumn, Style> listBaseStyle = new Dictionary<DataGridTextColumn, Style>();
+    Dictionary<string, Style> tableButtonStyles = new Dictionary<string, Style>();
+    Dictionary<DataGrid, DataGridColumn> seatColumns = new Dictionary<DataGrid, DataGridColumn>();
+    Dictionary<DataGrid, DataGridTemplateColumn> mustMoveDeleteColumns = new Dictionary<DataGrid, DataGridTemplateColumn>();
 
     [DllImport("user32.dll", EntryPoint = "GetLastInputInfo")]
     static extern bool GetLastInputInfo(ref LastInputInfo info);
@@ -93,6 +113,13 @@ namespace PokerWaitList {
     bool cloudReachable;
     bool notifyRefreshQueued, settingsReloadQueued, settingsReloadWaiting;
     bool cloudChipHover;
+    string cloudChipText;
+    // The entries of the last snapshot; empty until the first one arrives.
+    List<Dictionary<string, object>> cloudEntries = new List<Dictionary<string, object>>();
+    Dictionary<Window, int> cloudWaitCounts = new Dictionary<Window, int>();
+    Dictionary<Window, Grid> cloudWaitHosts = new Dictionary<Window, Grid>();
+    Dictionary<string, string> pendingClaimCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    Dictionary<string, string> issuedClaimCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
     // White-label logo — the venue logo when published, the default mark otherwise
     void ApplyVenueLogo() {
