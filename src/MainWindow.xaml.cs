@@ -121,6 +121,35 @@ namespace PokerWaitList {
     Dictionary<string, string> pendingClaimCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     Dictionary<string, string> issuedClaimCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
+    public MainWindow() {
+      InitializeComponent();
+      AppearanceStore.Apply(this);
+      Title = ApplicationTitleStore.WindowTitle;
+      InitializeAdditionalTables();
+      InitializeListFontFit();
+      InitializeCompanion();
+      InitializeAccepting();
+      InitializeUndoRemove();
+      InitializeCompactLayout();
+      InitializeTvFit();
+      ApplyVenueLogo();
+      var title = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(ContentControl.ContentProperty, typeof(Label));
+      foreach (Label label in new[] { lblGame1, lblGame2, lblGame3 }) title.AddValueChanged(label, ListLabelChanged);
+      dispatcherTimer.Tick += delegate { ParkIdlePointer(); };
+    }
+
+    // After IdleLimit without input the pointer moves once to the screen's bottom-right corner,
+    // off the TV picture; new input lets it be parked again.
+    void ParkIdlePointer() {
+      LastInputInfo info = new LastInputInfo { Size = (uint)Marshal.SizeOf(typeof(LastInputInfo)) };
+      if (!GetLastInputInfo(ref info)) return;
+      if (TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - info.Time)) < IdleLimit) { cursorParked = false; return; }
+      if (cursorParked) return;
+      cursorParked = true;
+      System.Drawing.Rectangle screen = System.Windows.Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(this).Handle).Bounds;
+      SetCursorPos(screen.Right - 1, screen.Bottom - 1);
+    }
+
     // White-label logo — the venue logo when published, the default mark otherwise
     void ApplyVenueLogo() {
       try {
