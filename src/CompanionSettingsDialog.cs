@@ -45,8 +45,10 @@ public class CompanionSettingsDialog:Window{
   CancellationTokenSource lookup=null;
   address.TextChanged+=async delegate{
    if(lookup!=null)lookup.Cancel();var mine=lookup=new CancellationTokenSource();
-   try{await Task.Delay(400,mine.Token);if(address.Text.Trim().Length<4){suggestions.Visibility=Visibility.Collapsed;return;}
-    var found=await owner.LookupCompanionSuggestions(typed(),address.Text.Trim(),mine.Token);if(mine.IsCancellationRequested)return;
+   try{await Task.Delay(400,mine.Token);var connection=typed();
+    // Suggestions come from the service, so they wait for its address and staff key.
+    if(address.Text.Trim().Length<4||connection.Url.Length==0||connection.StaffKey.Length<32){suggestions.Visibility=Visibility.Collapsed;return;}
+    var found=await owner.LookupCompanionSuggestions(connection,address.Text.Trim(),mine.Token);if(mine.IsCancellationRequested)return;
     suggestions.ItemsSource=found.ContainsKey("suggestions")&&found["suggestions"]!=null?((System.Collections.IEnumerable)found["suggestions"]).Cast<object>().Select(Convert.ToString).ToList():new List<string>();
     suggestions.Visibility=suggestions.Items.Count>0?Visibility.Visible:Visibility.Collapsed;
    }catch(OperationCanceledException){}catch(Exception ex){if(!mine.IsCancellationRequested)AppAlert.Show(this,ex.Message);}

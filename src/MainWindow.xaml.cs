@@ -134,7 +134,11 @@ namespace PokerWaitList {
       InitializeTvFit();
       ApplyVenueLogo();
       var title = System.ComponentModel.DependencyPropertyDescriptor.FromProperty(ContentControl.ContentProperty, typeof(Label));
-      foreach (Label label in new[] { lblGame1, lblGame2, lblGame3 }) title.AddValueChanged(label, ListLabelChanged);
+      foreach (Label label in new[] { lblGame1, lblGame2, lblGame3 }) {
+        title.AddValueChanged(label, ListLabelChanged);
+        // The descriptor is static, so the window unhooks itself when it closes.
+        Closed += delegate { title.RemoveValueChanged(label, ListLabelChanged); };
+      }
       dispatcherTimer.Tick += delegate { ParkIdlePointer(); };
     }
 
