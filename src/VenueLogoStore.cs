@@ -29,13 +29,25 @@ namespace PokerWaitList
             }
         }
 
-        /// <summary>The circular logo as base64 PNG for the companion service, "" without a logo.</summary>
+        private static byte[] companionLogoOf;
+        private static string companionLogo = "";
+
+        /// <summary>
+        /// The circular logo as base64 PNG for the companion service, "" without a logo. Each sync
+        /// reads it, so it is made again only when the logo changes.
+        /// </summary>
         public static string CompanionLogo
         {
             get
             {
-                var image = CircularImage(Current, 256) as BitmapSource;
-                return image == null ? "" : Convert.ToBase64String(Png(image));
+                byte[] png = Current;
+                if (!ReferenceEquals(png, companionLogoOf))
+                {
+                    var image = CircularImage(png, 256) as BitmapSource;
+                    companionLogo = image == null ? "" : Convert.ToBase64String(Png(image));
+                    companionLogoOf = png;
+                }
+                return companionLogo;
             }
         }
 
