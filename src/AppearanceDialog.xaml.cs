@@ -47,10 +47,12 @@ public partial class AppearanceDialog : Window
 
     private void InitializeAppearance()
     {
-        pendingAppearance = AppearanceStore.Current.Copy();
+        AppearanceSettings current = AppearanceStore.Current.Copy();
         ThemePreset.ItemsSource = AppearanceStore.Presets;
         // A "Custom" or unknown preset leaves no item selected instead of picking a wrong theme.
-        ThemePreset.SelectedItem = AppearanceStore.Presets.Contains(pendingAppearance.Preset) ? pendingAppearance.Preset : null;
+        ThemePreset.SelectedItem = AppearanceStore.Presets.Contains(current.Preset) ? current.Preset : null;
+        pendingAppearance = current;
+        MatchTableButtons.IsChecked = pendingAppearance.MatchTableButtonsToHeaders;
         string[] names = { "App background", "Table / dialog background", "Text fields", "Text",
             "Buttons", "First table header", "Second table header", "Third table header" };
         for (int index = 0; index < AppearanceStore.ColorFields.Length; index++)

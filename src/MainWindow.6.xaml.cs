@@ -35,14 +35,14 @@ namespace PokerWaitList
         //Set Top Labels
         lblVenueName.Text = dr["VenueName"].ToString();
         lblAnnouncements.Text = dr["Announcements"].ToString();
+        // A non-numeric WaitTime throws here and jumps to the catch. The rest of setup is then
+        // skipped, so the grids are never bound and the clock timer never starts.
+        WaitTime = int.Parse(dr["WaitTime"].ToString());
         if (Convert.ToBoolean(dr["DeletePlayers"]))
         {
           // The word "minute" is singular only when the stored value trims to exactly "1"; "01" or
           // "1.0" still read "minutes".
           lblPhone.Content = ParticipantTerms.Current.Plural + " stay on wait list for " + dr["WaitTime"].ToString() + (dr["WaitTime"].ToString().Trim() == "1" ? " minute." : " minutes.");
-          // A non-numeric WaitTime throws here and jumps to the catch. The rest of setup is then
-          // skipped, so the grids are never bound and the clock timer never starts.
-          WaitTime = int.Parse(dr["WaitTime"].ToString());
         }
         else
         {

@@ -238,6 +238,7 @@ namespace PokerWaitList
         {
             cboPlayerTable.SelectedItem = cboPlayerTable.Items.OfType<PlayerTableChoice>()
                 .FirstOrDefault(c => c.OriginalIndex == index);
+            button1.IsEnabled = cboPlayerTable.SelectedItem != null;
         }
 
         /// <summary>
@@ -975,6 +976,7 @@ namespace PokerWaitList
                 txtName.Focus();
             }
             InitializeAdditionalChoices();
+            InitializeNameOnlyEdit();
         }
 
         private void chkGame1_Checked(object sender, RoutedEventArgs e)
