@@ -79,7 +79,10 @@ public class CompanionSettingsDialog:Window{
   var load=new Button{Content="Load saved settings",ToolTip="For a PC joining a room that already exists",Margin=new Thickness(0,0,0,8)};p.Children.Add(load);
   load.Click+=async delegate{
    try{var connection=typed();Dictionary<string,object> saved=null;await owner.WaitForCloud(this,async()=>saved=await owner.LoadSavedVenueSettings(connection));
-    owner.ApplySavedVenueSettings(connection,saved);Close();owner.ReloadAfterSettings();
+    owner.ApplySavedVenueSettings(connection,saved);
+    // An open Settings window still shows what it read before; its Save would write that back.
+    foreach(var settings in owner.OwnedWindows.OfType<CustomAppSettings>().ToList())settings.Close();
+    Close();owner.ReloadAfterSettings();
    }catch(Exception ex){AppAlert.Show(this,ex.Message);}
   };
   var save=new Button{Content="Save companion settings"};p.Children.Add(save);

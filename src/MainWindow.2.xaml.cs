@@ -32,12 +32,12 @@ namespace PokerWaitList
                 if (cloudClosed) break;
                 // A command still in the journal goes out now: an open dialog holds back the timed sync.
                 if (journal.Commands.Any(c => Codec.S(c, "requestId") == requestId)) await CloudTick(true);
-                // A null or non-list reply is treated as empty, so a failed fetch just waits for
-                // the next poll rather than ending the wait.
-                var list = await CloudApi("/commands?limit=200", null, null, default(System.Threading.CancellationToken)) as List<object>;
-                foreach (var item in list ?? new List<object>())
+                // A null reply or a missing or null "commands" is treated as empty, so a failed
+                // fetch just waits for the next poll rather than ending the wait.
+                var reply = await CloudApi("/commands?limit=200", null, null, default(System.Threading.CancellationToken)) as Dictionary<string, object>;
+                object commands = reply != null && reply.ContainsKey("commands") ? reply["commands"] : null;
+                foreach (var row in Codec.Rows(commands ?? new object[0]))
                 {
-                    var row = Codec.D(item);
                     if (Codec.S(row, "id") != requestId) continue;
                     string status = Codec.S(row, "status");
                     // Only the matching id is checked. Any other status means the command is still

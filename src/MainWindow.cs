@@ -24,9 +24,9 @@ namespace PokerWaitList
             // The three built-in lists always get the ids list-1 to list-3, whatever their names
             // or visibility. Extra tables are keyed as extra- plus their table id.
             for (int i = 0; i < 3; i++)
-                lists.Add(new { id = "list-" + (i + 1), name = Convert.ToString(settings[names[i]]), visible = Convert.ToBoolean(settings[visible[i]]), acceptingPlayers = NotAccepting("list-" + (i + 1)), remote = RemoteList(config, Convert.ToString(settings[names[i]])) });
+                lists.Add(new { id = "list-" + (i + 1), name = Convert.ToString(settings[names[i]]), visible = Convert.ToBoolean(settings[visible[i]]), acceptingPlayers = !NotAccepting("list-" + (i + 1)), remote = RemoteList(config, Convert.ToString(settings[names[i]])) });
             foreach (var table in AdditionalTables)
-                lists.Add(new { id = "extra-" + table.Id, name = table.Name, visible = table.Visible, acceptingPlayers = NotAccepting("extra-" + table.Id), remote = RemoteList(config, table.Name) });
+                lists.Add(new { id = "extra-" + table.Id, name = table.Name, visible = table.Visible, acceptingPlayers = !NotAccepting("extra-" + table.Id), remote = RemoteList(config, table.Name) });
             // The payload goes through JSON and back into a dictionary so that logoPng can be
             // added afterwards. The wait time is clamped to 1–1440 minutes: 0 becomes 1 and 2000
             // becomes 1440.
