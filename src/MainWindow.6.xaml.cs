@@ -104,8 +104,11 @@ namespace PokerWaitList
           button6.Visibility = System.Windows.Visibility.Hidden;
           button7.Visibility = System.Windows.Visibility.Hidden;
           Game3Visible = false;
-          // This runs only when the third list is hidden, and it can override the setting made for
-          // the second list.
+        }
+        else
+        {
+          // As with the second list, Button8_Copy follows the third list's title only while that
+          // list is visible.
           if (lblGame3.Content.ToString().ToLower() == "must move")
           {
             button8_Copy.Visibility = System.Windows.Visibility.Visible;
@@ -585,7 +588,7 @@ namespace PokerWaitList
         {
           if (currentRow.ID == (int)rv["ID"])
           {
-              if (ValidateDate((string)rv["Date"]))
+              if (ValidateDate(rv["Date"] as string))
               {
                 // IsHere follows the Date stored before this edit; the new Date is copied into the
                 // stored row only on the next lines.
@@ -632,7 +635,7 @@ namespace PokerWaitList
         {
           if (currentRow.ID == (int)rv["ID"])
           {
-              if (ValidateDate((string)rv["Date"]))
+              if (ValidateDate(rv["Date"] as string))
               {
                 if ((string.IsNullOrEmpty(currentRow.Date)))
                   rv["IsHere"] = false;
@@ -665,7 +668,8 @@ namespace PokerWaitList
         var call3 = SessionData.Third;
 
         // The third list saves and rebinds without copying the edited values by ID the way lists
-        // one and two do.
+        // one and two do. A committed edit is accepted first, as there, so the save holds it.
+        if (e.EditAction == DataGridEditAction.Commit) call3.AcceptChanges();
         SessionData.Save(call3);
 
         bindGrids();

@@ -248,7 +248,7 @@ namespace PokerWaitList
             // The local copy wins when it is as new or newer. A local time that can't be read
             // counts as older.
             if (DateTime.TryParse(cloud.CharityUpdatedUtc, CultureInfo.InvariantCulture, utc, out var local) && local >= updated) return;
-            cloud.CharityGaming = Convert.ToBoolean(charity["charityGaming"] ?? false);
+            cloud.CharityGaming = charity.TryGetValue("charityGaming", out var gaming) && Convert.ToBoolean(gaming ?? false);
             cloud.CharityName = Codec.S(charity, "charityName");
             cloud.CharityLicense = Codec.S(charity, "charityLicense");
             cloud.CharityPurpose = Codec.S(charity, "charityPurpose");

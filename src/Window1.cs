@@ -487,8 +487,7 @@ namespace PokerWaitList
             Table3 dsTable3 = SessionData.Third;
             string timeWhenCalledIn = null;
 
-            // A name of only spaces passes this check here, unlike in the name-only path.
-            if (txtName.Text.Length == 0)
+            if (string.IsNullOrWhiteSpace(txtName.Text))
             {
                 AppAlert.Show("Please enter a Name.");
                 txtName.Focus();
