@@ -70,13 +70,20 @@ namespace PokerWaitList
             settings = data;
         }
 
-        // Written to a temp file, then swapped in keeping the previous file as .bak.
         private static void Write(DataSet data)
         {
-            Directory.CreateDirectory(DataDirectory);
-            string path = Path.Combine(DataDirectory, FileOf(data));
+            ReplaceFile(Path.Combine(DataDirectory, FileOf(data)), data.WriteXml);
+        }
+
+        /// <summary>
+        /// Has write fill a temp file beside path, then swaps it in keeping the previous file as
+        /// .bak, so a failed write leaves the old file whole.
+        /// </summary>
+        internal static void ReplaceFile(string path, Action<string> write)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             string temp = path + ".tmp";
-            data.WriteXml(temp);
+            write(temp);
             if (File.Exists(path)) File.Replace(temp, path, path + ".bak");
             else File.Move(temp, path);
         }

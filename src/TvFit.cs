@@ -48,12 +48,11 @@ namespace PokerWaitList
             next.ShiftX = Math.Max(-half, Math.Min(half, shiftX));
             next.ShiftY = Math.Max(-half, Math.Min(half, shiftY));
             if (next.Percent == Percent && next.ShiftX == ShiftX && next.ShiftY == ShiftY) return;
-            Directory.CreateDirectory(SessionData.DataDirectory);
-            string temp = FilePath + ".tmp";
-            using (FileStream stream = File.Create(temp))
-                new XmlSerializer(typeof(Values)).Serialize(stream, next);
-            if (File.Exists(FilePath)) File.Replace(temp, FilePath, FilePath + ".bak");
-            else File.Move(temp, FilePath);
+            SessionData.ReplaceFile(FilePath, temp =>
+            {
+                using (FileStream stream = File.Create(temp))
+                    new XmlSerializer(typeof(Values)).Serialize(stream, next);
+            });
             current = next;
             if (Changed != null) Changed();
         }

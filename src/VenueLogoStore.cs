@@ -57,14 +57,7 @@ namespace PokerWaitList
             {
                 if (File.Exists(FilePath)) File.Delete(FilePath);
             }
-            else
-            {
-                Directory.CreateDirectory(SessionData.DataDirectory);
-                string temp = FilePath + ".tmp";
-                File.WriteAllBytes(temp, png);
-                if (File.Exists(FilePath)) File.Replace(temp, FilePath, FilePath + ".bak");
-                else File.Move(temp, FilePath);
-            }
+            else SessionData.ReplaceFile(FilePath, temp => File.WriteAllBytes(temp, png));
             current = png;
             loadedFrom = FilePath;
         }
