@@ -16,8 +16,7 @@ public class CharityLicenseWindow:Window{
    var t=new DatePicker{SelectedDate=DateTime.TryParseExact(value,"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out d)?(DateTime?)d:null};p.Children.Add(t);return t;};
   var name=addText("Charity name",c.CharityName);var license=addText("License number",c.CharityLicense);var purpose=addText("Purpose",c.CharityPurpose);
   var start=addDate("License starts",c.CharityStart);var end=addDate("License ends",c.CharityEnd);
-  var save=new Button{Content="Save",IsDefault=true,Padding=new Thickness(22,6,22,6)};var cancel=new Button{Content="Cancel",IsCancel=true,Padding=new Thickness(22,6,22,6),Margin=new Thickness(0,0,12,0)};
-  var buttons=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,20,0,0)};buttons.Children.Add(cancel);buttons.Children.Add(save);p.Children.Add(buttons);
+  var save=CompanionWindowStyle.AddButtons(p,"Save");
   save.Click+=async delegate{
    try{
     if(string.IsNullOrWhiteSpace(name.Text)||string.IsNullOrWhiteSpace(license.Text))throw new Exception("Enter the charity name and license number.");
@@ -39,8 +38,7 @@ public class ChipsLeftWindow:Window{
   var p=new StackPanel{Margin=new Thickness(22)};Content=p;
   p.Children.Add(new TextBlock{Text="Chips left today (leave blank to clear)",Margin=new Thickness(0,0,0,4)});
   var chips=new TextBox{Text=today.HasValue?today.Value.ToString(CultureInfo.InvariantCulture):""};p.Children.Add(chips);
-  var save=new Button{Content="Save",IsDefault=true,Padding=new Thickness(22,6,22,6)};var cancel=new Button{Content="Cancel",IsCancel=true,Padding=new Thickness(22,6,22,6),Margin=new Thickness(0,0,12,0)};
-  var buttons=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,20,0,0)};buttons.Children.Add(cancel);buttons.Children.Add(save);p.Children.Add(buttons);
+  var save=CompanionWindowStyle.AddButtons(p,"Save");
   save.Click+=async delegate{
    try{
     decimal value;decimal? left=null;

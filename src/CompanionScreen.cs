@@ -27,5 +27,9 @@ public class CompanionAddressSettings
 public static class CompanionWindowStyle
 {
  public static void Apply(Window w){w.Resources.MergedDictionaries.Add(new ResourceDictionary{Source=new Uri("pack://application:,,,/CompanionStyles.xaml")});AppearanceStore.Apply(w);w.SetResourceReference(Control.BackgroundProperty,"Theme081222");w.SetResourceReference(Control.ForegroundProperty,"ThemeEAF0FF");w.FontFamily=App.Font;w.FontSize=14;CompanionRequestStyle.Apply(w);}
+ /// <summary>Adds the dialog's right-aligned Cancel button and default button; returns the default one.</summary>
+ public static Button AddButtons(Panel p,string label){
+  var ok=new Button{Content=label,IsDefault=true,Padding=new Thickness(22,6,22,6)};var cancel=new Button{Content="Cancel",IsCancel=true,Padding=new Thickness(22,6,22,6),Margin=new Thickness(0,0,12,0)};
+  var buttons=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(0,20,0,0)};buttons.Children.Add(cancel);buttons.Children.Add(ok);p.Children.Add(buttons);return ok;}
 }
 }

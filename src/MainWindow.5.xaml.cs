@@ -560,13 +560,7 @@ namespace PokerWaitList
             var phones = new CheckBox { Content = ParticipantTerms.Format("Also remove them from players' phones"), Margin = new Thickness(0, 12, 0, 0),
                 Visibility = cloud != null && cloud.Enabled ? Visibility.Visible : Visibility.Collapsed };
             panel.Children.Add(phones);
-            var ok = new Button { Content = "OK", IsDefault = true, Padding = new Thickness(22, 6, 22, 6) };
-            var cancel = new Button { Content = "Cancel", IsCancel = true, Padding = new Thickness(22, 6, 22, 6), Margin = new Thickness(0, 0, 12, 0) };
-            ok.Click += delegate { w.DialogResult = true; };
-            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 20, 0, 0) };
-            buttons.Children.Add(cancel);
-            buttons.Children.Add(ok);
-            panel.Children.Add(buttons);
+            CompanionWindowStyle.AddButtons(panel, "OK").Click += delegate { w.DialogResult = true; };
             w.Content = panel;
             CompanionWindowStyle.Apply(w);
             tellPhones = false;
