@@ -369,12 +369,17 @@ namespace PokerWaitList
             return rows;
         }
 
-        public async Task UnblockPlayer(string playerId)
+        public Task UnblockPlayer(string playerId)
+        {
+            return SendCommand("unblock", null, "playerId", playerId);
+        }
+
+        async Task SendCommand(string kind, string entryId, params object[] fields)
         {
             if (cloud == null || !cloud.Enabled || journal == null) throw new Exception(ParticipantTerms.Format("Enable the player companion first."));
-            // The unblock is journaled and saved before any network call. If the service cannot be
+            // The command is journaled and saved before any network call. If the service cannot be
             // reached, it is sent on reconnect.
-            string id = Enqueue("unblock", null, "playerId", playerId);
+            string id = Enqueue(kind, entryId, fields);
             Codec.Write(JournalFile, journal);
             if (!await CommandAccepted(id)) throw new Exception("Could not reach the companion service. The change is saved and will be sent when it reconnects.");
         }
@@ -384,12 +389,7 @@ namespace PokerWaitList
         {
             try
             {
-                if (cloud == null || !cloud.Enabled || journal == null) throw new Exception(ParticipantTerms.Format("Enable the player companion first."));
-                string id = Enqueue(command, entryId);
-                Codec.Write(JournalFile, journal);
-                bool accepted = false;
-                await WaitForCloud(owner, async () => accepted = await CommandAccepted(id));
-                if (!accepted) throw new Exception("Could not reach the companion service. The change is saved and will be sent when it reconnects.");
+                await WaitForCloud(owner, () => SendCommand(command, entryId));
                 // Closed before the sync, which leaves the lists alone while a dialog is open.
                 owner.Close();
                 await CloudTick(true);
