@@ -501,7 +501,7 @@ namespace PokerWaitList
                     }
                 }
             }
-            acceptingButton = HeaderCompanionButton("\uECE4", "", "", AcceptingButtonClick, 112, false);
+            acceptingButton = HeaderCompanionButton("\uECE4", "", "", AcceptingButtonClick);
             int at = HeaderActions.Children.IndexOf(button1);
             // The button goes before button1, or at the end when button1 isn't in the panel.
             HeaderActions.Children.Insert(at < 0 ? HeaderActions.Children.Count : at, acceptingButton);

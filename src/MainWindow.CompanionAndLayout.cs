@@ -34,7 +34,7 @@ namespace PokerWaitList
                 if (journal.Commands.Any(c => Codec.S(c, "requestId") == requestId)) await CloudTick(true);
                 // A null reply or a missing or null "commands" is treated as empty, so a failed
                 // fetch just waits for the next poll rather than ending the wait.
-                var reply = await CloudApi("/commands?limit=200", null, null, default(System.Threading.CancellationToken)) as Dictionary<string, object>;
+                var reply = await CloudApi("/commands?limit=200") as Dictionary<string, object>;
                 object commands = reply != null && reply.ContainsKey("commands") ? reply["commands"] : null;
                 foreach (var row in Codec.Rows(commands ?? new object[0]))
                 {
@@ -47,11 +47,11 @@ namespace PokerWaitList
                     {
                         // A failed command turns the sync timer back on so the next regular sync
                         // can retry or reconcile the journal.
-                        if ((object)cloudTimer != null) cloudTimer.IsEnabled = true;
+                        if (cloudTimer != null) cloudTimer.IsEnabled = true;
                         ShowCloudStatus("Sync needs attention", "warning", Codec.S(row, "message"));
                         return false;
                     }
-                    ShowCloudStatus("Notification queued", "saving", null);
+                    ShowCloudStatus("Notification queued", "saving");
                     break;
                 }
             }
@@ -184,7 +184,7 @@ namespace PokerWaitList
                 // handlers are detached, and cloudClosed is set. A reload creates a fresh session.
                 config.Save(); if (cloudTimer != null) cloudTimer.Stop();
                 SessionData.Changed -= CloudChanged; AdditionalTableStore.Changed -= CloudChanged;
-                cloudClosed = true; ShowCloudStatus("Reopen to reconnect", "off", null);
+                cloudClosed = true; ShowCloudStatus("Reopen to reconnect", "off");
             }
             finally { cloudBusy = false; }
         }
@@ -227,7 +227,7 @@ namespace PokerWaitList
                 CommitHeldRemovals();
                 if (cloud.Enabled && journal != null) { CaptureChanges(); Codec.Write(JournalFile, journal); }
                 cloudClosed = true;
-                if ((object)cloudTimer != null) cloudTimer.Stop();
+                if (cloudTimer != null) cloudTimer.Stop();
                 SessionData.Changed -= CloudChanged; AdditionalTableStore.Changed -= CloudChanged;
                 var replacement = new MainWindow();
                 replacement.WindowState = WindowState;
@@ -244,7 +244,7 @@ namespace PokerWaitList
                 Application.Current.MainWindow = replacement;
                 replacement.Show();
                 Close();
-            }), new object[0]);
+            }));
         }
 
         public async Task SaveCompanionDetails(CompanionConfig config, CompanionAddressSettings address)
@@ -310,9 +310,9 @@ namespace PokerWaitList
                     if (config.Enabled) await CloudApi("/snapshot", null, config);
                 }
                 config.Save(); address.Save(config.VenueId);
-                if ((object)cloudTimer != null) cloudTimer.Stop();
+                if (cloudTimer != null) cloudTimer.Stop();
                 SessionData.Changed -= CloudChanged; AdditionalTableStore.Changed -= CloudChanged;
-                cloudClosed = true; ShowCloudStatus("Settings saved", "off", null);
+                cloudClosed = true; ShowCloudStatus("Settings saved", "off");
             }
             finally { cloudBusy = false; }
         }
@@ -403,7 +403,7 @@ namespace PokerWaitList
                 Margin = new Thickness(12, 4, 0, 0),
                 Cursor = Cursors.Hand
             };
-            acceptingChip.MouseLeftButtonUp += delegate { new CompanionSettingsDialog((MainWindow)Window.GetWindow(this)).ShowDialog(); };
+            acceptingChip.MouseLeftButtonUp += delegate { new CompanionSettingsDialog(this).ShowDialog(); };
 
             statusChip.Padding = new Thickness(16, 8, 18, 8);
             var chips = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -423,7 +423,7 @@ namespace PokerWaitList
         {
             // The requests button shows in Approval mode, and in any mode while requests are still
             // pending.
-            if ((object)requests != null) requests.Visibility = cloud != null && (cloud.JoinMode == "Approval" || pending > 0) ? Visibility.Visible : Visibility.Collapsed;
+            if (requests != null) requests.Visibility = cloud != null && (cloud.JoinMode == "Approval" || pending > 0) ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void UpdateAcceptingStatus()
@@ -631,8 +631,7 @@ namespace PokerWaitList
                 btnChipsLeft.Margin = compact ? new Thickness(0) : new Thickness(0, 0, 16, 0);
             }
             lblAnnouncements.FontSize = compact ? 20 : 28;
-            Border announcementChrome = (lblAnnouncements.Parent as FrameworkElement) != null
-                ? (lblAnnouncements.Parent as FrameworkElement).Parent as Border : null;
+            Border announcementChrome = (lblAnnouncements.Parent as FrameworkElement)?.Parent as Border;
             if (announcementChrome != null)
                 announcementChrome.Padding = compact ? new Thickness(12, 6, 12, 6) : new Thickness(14, 10, 14, 10);
             foreach (var item in AcceptingGrids())

@@ -182,7 +182,7 @@ namespace PokerWaitList
                 if (Keyboard.Modifiers != ModifierKeys.None) return;
                 // Multi-line text boxes keep Enter for new lines; everywhere else plain Enter runs
                 // button1's click.
-                if ((e.OriginalSource as TextBox) != null && ((TextBox)e.OriginalSource).AcceptsReturn) return;
+                if (e.OriginalSource is TextBox box && box.AcceptsReturn) return;
                 e.Handled = true;
                 // The key is marked handled even when ignored, so held-down repeats and Enter
                 // while a dialog is open never reach other controls.
@@ -258,7 +258,7 @@ namespace PokerWaitList
             // Only the bordered table containers that sit directly in WaitListGrid count as being
             // inside a table.
             for (; element != null; element = element is Visual || element is System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element))
-                if (element is Border && ((Border)element).Parent == WaitListGrid)
+                if (element is Border border && border.Parent == WaitListGrid)
                     return true;
             return false;
         }

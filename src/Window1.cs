@@ -196,8 +196,8 @@ namespace PokerWaitList
             // row 0. If the band is not found, the heading keeps its text.
             Border band = ((Grid)((Border)Content).Child).Children.OfType<Border>()
                 .FirstOrDefault(element => Grid.GetRow(element) == 0);
-            if (band != null && band.Child is TextBlock)
-                ((TextBlock)band.Child).Text = "Edit Name";
+            if (band != null && band.Child is TextBlock heading)
+                heading.Text = "Edit Name";
             txtName.Focus();
             txtName.SelectAll();
         }
@@ -992,8 +992,8 @@ namespace PokerWaitList
             }
             try
             {
-                this.chkGame2.IsChecked = new bool?(false);
-                this.chkGame3.IsChecked = new bool?(false);
+                chkGame2.IsChecked = false;
+                chkGame3.IsChecked = false;
             }
             catch
             {
@@ -1004,13 +1004,13 @@ namespace PokerWaitList
         {
             try
             {
-                this.chkGame1.IsChecked = new bool?(false);
-                this.chkGame3.IsChecked = new bool?(false);
+                chkGame1.IsChecked = false;
+                chkGame3.IsChecked = false;
                 // These compare the configured game names exactly, while the table list compares
                 // them trimmed and ignoring case.
                 if (strGame2 == "Must Move" || strGame2 == "Table Change")
                 {
-                    this.chkHere.IsChecked = new bool?(true);
+                    chkHere.IsChecked = true;
                     txtHour.Text = "";
                     txtMinute.Text = "";
                 }
@@ -1024,11 +1024,11 @@ namespace PokerWaitList
         {
             try
             {
-                this.chkGame2.IsChecked = new bool?(false);
-                this.chkGame1.IsChecked = new bool?(false);
+                chkGame2.IsChecked = false;
+                chkGame1.IsChecked = false;
                 if (strGame3 == "Must Move" || strGame3 == "Table Change")
                 {
-                    this.chkHere.IsChecked = new bool?(true);
+                    chkHere.IsChecked = true;
                     txtHour.Text = "";
                     txtMinute.Text = "";
                 }
@@ -1040,25 +1040,25 @@ namespace PokerWaitList
 
         private void lblGame1_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            this.chkGame1.IsChecked = new bool?(true);
-            this.chkGame2.IsChecked = new bool?(false);
-            this.chkGame3.IsChecked = new bool?(false);
+            chkGame1.IsChecked = true;
+            chkGame2.IsChecked = false;
+            chkGame3.IsChecked = false;
             chkGame1_Checked(sender, e);
         }
 
         private void lblGame2_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            this.chkGame1.IsChecked = new bool?(false);
-            this.chkGame2.IsChecked = new bool?(true);
-            this.chkGame3.IsChecked = new bool?(false);
+            chkGame1.IsChecked = false;
+            chkGame2.IsChecked = true;
+            chkGame3.IsChecked = false;
             chkGame2_Checked(sender, e);
         }
 
         private void lblGame3_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            this.chkGame1.IsChecked = new bool?(false);
-            this.chkGame2.IsChecked = new bool?(false);
-            this.chkGame3.IsChecked = new bool?(true);
+            chkGame1.IsChecked = false;
+            chkGame2.IsChecked = false;
+            chkGame3.IsChecked = true;
             chkGame3_Checked(sender, e);
         }
         private void Window_Loaded(object sender, RoutedEventArgs e)
