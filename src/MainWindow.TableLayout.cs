@@ -184,7 +184,7 @@ namespace PokerWaitList
                 if (!listBaseWeight.TryGetValue(definition, out baseShare)) continue;
                 bool empty = emptyColumns.Contains(column);
                 definition.MinWidth = empty ? EmptyListMinWidth : 0;
-                shares.Add(new KeyValuePair<ColumnDefinition, double>(definition, empty ? baseShare * .5 : baseShare));
+                shares.Add(new KeyValuePair<ColumnDefinition, double>(definition, empty ? baseShare * EmptyListShare : baseShare));
             }
             if (!listScrolls)
             {

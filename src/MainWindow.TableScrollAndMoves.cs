@@ -247,9 +247,9 @@ namespace PokerWaitList
                     return;
                 }
                 tableScrollResetQueued = false;
-                DataGrid row = pendingTableFocus;
+                DataGrid grid = pendingTableFocus;
                 pendingTableFocus = null;
-                if (row != null) RevealSelectedTableRow(row);
+                if (grid != null) RevealSelectedTableRow(grid);
                 else ResetTableScrollToStart();
             }));
         }

@@ -318,7 +318,7 @@ namespace PokerWaitList
 
             undoTimer = new System.Windows.Threading.DispatcherTimer
             {
-                Interval = TimeSpan.FromSeconds(10)
+                Interval = TimeSpan.FromSeconds(UndoSeconds)
             };
             // When the toast times out, the held removal becomes final and the change is synced.
             undoTimer.Tick += (_, __) => CommitHeldRemovals();

@@ -203,7 +203,7 @@ namespace PokerWaitList {
       content.Children.Add(new TextBlock { Text = label, FontSize = wrap ? 13 : 14,
         TextAlignment = TextAlignment.Center, TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
         HorizontalAlignment = HorizontalAlignment.Center,
-        Margin = new Thickness(0, wrap ? 0 : 0, 0, 4) });
+        Margin = new Thickness(0, 0, 0, 4) });
       Button button = new Button { Content = content,
         Width = width, Height = 78, Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(12, 0, 0, 0),
         VerticalAlignment = VerticalAlignment.Center, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = tip };

@@ -443,7 +443,7 @@ namespace PokerWaitList
         /// </summary>
         private void AddDialog_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key != Key.Return && e.Key != Key.Return)
+            if (e.Key != Key.Return)
                 return;
             if (Keyboard.Modifiers != 0 || button2.IsKeyboardFocused || btnShowAppQr.IsKeyboardFocused)
                 return;   // Cancel / QR code can be Return-clicked themselves
