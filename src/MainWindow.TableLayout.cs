@@ -18,30 +18,30 @@ namespace PokerWaitList
         void InitializeOriginalTableActions()
         {
             DataGrid[] grids = { dataGrid1, dataGrid2, dataGrid3 };
-            Button[] plus = { button2, button4, button6 };
-            Button[] minus = { button3, button5, button7 };
-            Button[] edit = { button8, button9, button10 };
+            Button[] up = { button2, button4, button6 };
+            Button[] down = { button3, button5, button7 };
+            Button[] clear = { button8, button9, button10 };
             for (int gameIndex = 0; gameIndex < grids.Length; gameIndex++)
             {
                 // Copy the loop variable so each button lambda keeps its own table index.
                 int index = gameIndex;
-                DataGrid card = grids[gameIndex];
-                AddMustMoveRowDelete(card, item =>
+                DataGrid grid = grids[gameIndex];
+                AddMustMoveRowDelete(grid, item =>
                 {
-                    if (item != null) RemoveOriginalWithUndo(card, item as DataRowView);
+                    if (item != null) RemoveOriginalWithUndo(grid, item as DataRowView);
                 });
-                Grid parent = (Grid)card.Parent;
+                Grid parent = (Grid)grid.Parent;
                 // The designer's button panel is emptied and removed first, because a button can
                 // only have one parent. It is then rebuilt in row 2 with the same buttons.
-                Panel oldActions = (Panel)plus[gameIndex].Parent;
+                Panel oldActions = (Panel)up[gameIndex].Parent;
                 oldActions.Children.Clear();
                 parent.Children.Remove(oldActions);
                 parent.RowDefinitions[2].Height = GridLength.Auto;
                 StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal };
                 actions.Children.Add(TableButton(ParticipantTerms.Format("+ Player"), () => OpenOriginalPlayer(index, false)));
-                foreach (Button button in new[] { plus[gameIndex], minus[gameIndex] }) { MatchTableButton(button); actions.Children.Add(button); }
-                MatchTableButton(edit[gameIndex]);
-                actions.Children.Add(edit[gameIndex]);
+                foreach (Button button in new[] { up[gameIndex], down[gameIndex] }) { MatchTableButton(button); actions.Children.Add(button); }
+                MatchTableButton(clear[gameIndex]);
+                actions.Children.Add(clear[gameIndex]);
                 if (gameIndex == 0) { MatchTableButton(button8_Copy); actions.Children.Add(button8_Copy); }
                 // DownOnly lets the action row shrink to fit a narrow card but never enlarges it.
                 Viewbox shrinkActions = new Viewbox { Child = actions, Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(6) };
@@ -88,7 +88,7 @@ namespace PokerWaitList
             if (remove) { RemoveOriginalWithUndo(grids[index], entry); return; }
             DataTable table = entry.Row.Table;
             int selectedIndex = grids[index].SelectedIndex;
-            // Editing clears the date and marks the player as not here. The row stays in the list.
+            // Otherwise the date is cleared and the player marked here (IsHere false). The row stays in the list.
             entry.Row["Date"] = string.Empty; entry.Row["IsHere"] = false;
             table.DataSet.AcceptChanges();
             SessionData.Save(table.DataSet);
