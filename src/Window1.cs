@@ -272,11 +272,11 @@ namespace PokerWaitList
                 return true;
             }
 
-            bool movingToCallList = string.Equals(destination.Name.Trim(), "Must Move", StringComparison.OrdinalIgnoreCase) ||
+            bool movingToCompactList = string.Equals(destination.Name.Trim(), "Must Move", StringComparison.OrdinalIgnoreCase) ||
                                     string.Equals(destination.Name.Trim(), "Table Change", StringComparison.OrdinalIgnoreCase);
             // A player moved to Must Move or Table Change is never saved as called in, even if
             // Here is unticked.
-            bool calledIn = chkHere.IsChecked != true && !movingToCallList;
+            bool calledIn = chkHere.IsChecked != true && !movingToCompactList;
             string cid = editedRow != null ? Convert.ToString(editedRow["CloudId"]) : extraPlayer.CloudId;
             if (calledIn)
                 m.ReturnToWait(cid);
@@ -717,13 +717,13 @@ namespace PokerWaitList
         {
             PlayerTableChoice choice = cboPlayerTable.SelectedItem as PlayerTableChoice;
             string listName = choice == null ? "" : choice.Name.Trim();
-            bool movesToPlayerPool =
+            bool onCompactList =
                 listName.Equals("Must Move", StringComparison.OrdinalIgnoreCase) ||
                 listName.Equals("Table Change", StringComparison.OrdinalIgnoreCase);
             // Players on Must Move and Table Change get no phone offer at all.
-            MobileAppOffer.Visibility = movesToPlayerPool
+            MobileAppOffer.Visibility = onCompactList
                 ? Visibility.Collapsed : Visibility.Visible;
-            if (movesToPlayerPool)
+            if (onCompactList)
                 return;
             if (m.LinkedToPhone(EditedCloudId()))
             {
