@@ -77,9 +77,9 @@ static class Codec
         // failed write leaves the old settings whole.
         if(File.Exists(file)) File.Replace(tmp,file,file+".bak"); else File.Move(tmp,file);
     }
-    public static string S(Dictionary<string,object> d,string k){ return d.ContainsKey(k)?Convert.ToString(d[k]):""; }
-    public static Dictionary<string,object> D(object o){ return (Dictionary<string,object>)o; }
-    public static IEnumerable<Dictionary<string,object>> Rows(object o){ return ((System.Collections.IEnumerable)o).Cast<object>().Select(D); }
+    public static string Text(Dictionary<string,object> d,string k){ return d.ContainsKey(k)?Convert.ToString(d[k]):""; }
+    public static Dictionary<string,object> JsonObject(object o){ return (Dictionary<string,object>)o; }
+    public static IEnumerable<Dictionary<string,object>> Rows(object o){ return ((System.Collections.IEnumerable)o).Cast<object>().Select(JsonObject); }
 }
 public class CloudPlayer
 {

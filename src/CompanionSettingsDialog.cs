@@ -56,12 +56,12 @@ public class CompanionSettingsDialog:Window{
   suggestions.SelectionChanged+=async delegate{
    var picked=suggestions.SelectedItem as string;if(picked==null)return;
    try{var r=await owner.LookupCompanionAddress(typed(),picked);
-    address.Text=Codec.S(r,"street");city.Text=Codec.S(r,"city");region.Text=Codec.S(r,"state");postal.Text=Codec.S(r,"postcode");country.Text=Codec.S(r,"country");
+    address.Text=Codec.Text(r,"street");city.Text=Codec.Text(r,"city");region.Text=Codec.Text(r,"state");postal.Text=Codec.Text(r,"postcode");country.Text=Codec.Text(r,"country");
     latitude.Text=Convert.ToString(r.ContainsKey("latitude")?r["latitude"]:"",CultureInfo.InvariantCulture);longitude.Text=Convert.ToString(r.ContainsKey("longitude")?r["longitude"]:"",CultureInfo.InvariantCulture);
     // Filling the street starts a lookup of its own, which is dropped.
     if(lookup!=null)lookup.Cancel();suggestions.Visibility=Visibility.Collapsed;
     // The coordinates now belong to this address, so Save doesn't resolve it again.
-    place.MatchedAddress=matched.Text=Codec.S(r,"matchedAddress");place.GeocodedFor=typedPlace().Key(typed());
+    place.MatchedAddress=matched.Text=Codec.Text(r,"matchedAddress");place.GeocodedFor=typedPlace().Key(typed());
    }catch(Exception ex){AppAlert.Show(this,ex.Message);}
   };
   var blocked=new TextBlock{Text="Blocked phones: "+owner.BlockedPhones,Margin=new Thickness(0,16,0,4)};p.Children.Add(blocked);
@@ -70,8 +70,8 @@ public class CompanionSettingsDialog:Window{
    try{List<Dictionary<string,object>> rows=null;await owner.WaitForCloud(this,async()=>rows=await owner.LoadBlockedPlayers());
     blocked.Text="Blocked phones: "+rows.Count;blockedList.Children.Clear();
     foreach(var row in rows){var line=new DockPanel{Margin=new Thickness(0,4,0,0)};var unblock=new Button{Content="Unblock"};DockPanel.SetDock(unblock,Dock.Right);
-     line.Children.Add(unblock);line.Children.Add(new TextBlock{Text=Codec.S(row,"displayName"),VerticalAlignment=VerticalAlignment.Center});blockedList.Children.Add(line);
-     string id=Codec.S(row,"id");
+     line.Children.Add(unblock);line.Children.Add(new TextBlock{Text=Codec.Text(row,"displayName"),VerticalAlignment=VerticalAlignment.Center});blockedList.Children.Add(line);
+     string id=Codec.Text(row,"id");
      unblock.Click+=async delegate{try{await owner.WaitForCloud(this,()=>owner.UnblockPlayer(id));blockedList.Children.Remove(line);blocked.Text="Blocked phones: "+blockedList.Children.Count;}catch(Exception ex){AppAlert.Show(this,ex.Message);}};}
    }catch(Exception ex){AppAlert.Show(this,ex.Message);}
   };

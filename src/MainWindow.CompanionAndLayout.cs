@@ -31,15 +31,15 @@ namespace PokerWaitList
                 await Task.Delay(750);
                 if (cloudClosed) break;
                 // A command still in the journal goes out now: an open dialog holds back the timed sync.
-                if (journal.Commands.Any(c => Codec.S(c, "requestId") == requestId)) await CloudTick(true);
+                if (journal.Commands.Any(c => Codec.Text(c, "requestId") == requestId)) await CloudTick(true);
                 // A null reply or a missing or null "commands" is treated as empty, so a failed
                 // fetch just waits for the next poll rather than ending the wait.
                 var reply = await CloudApi("/commands?limit=200") as Dictionary<string, object>;
                 object commands = reply != null && reply.ContainsKey("commands") ? reply["commands"] : null;
                 foreach (var row in Codec.Rows(commands ?? new object[0]))
                 {
-                    if (Codec.S(row, "id") != requestId) continue;
-                    string status = Codec.S(row, "status");
+                    if (Codec.Text(row, "id") != requestId) continue;
+                    string status = Codec.Text(row, "status");
                     // Only the matching id is checked. Any other status means the command is still
                     // pending, so the inner loop stops and polling continues after another 750 ms.
                     if (status == "done") return true;
@@ -48,7 +48,7 @@ namespace PokerWaitList
                         // A failed command turns the sync timer back on so the next regular sync
                         // can retry or reconcile the journal.
                         if (cloudTimer != null) cloudTimer.IsEnabled = true;
-                        ShowCloudStatus("Sync needs attention", "warning", Codec.S(row, "message"));
+                        ShowCloudStatus("Sync needs attention", "warning", Codec.Text(row, "message"));
                         return false;
                     }
                     ShowCloudStatus("Notification queued", "saving");
@@ -115,7 +115,7 @@ namespace PokerWaitList
         private DateTime? CloudArrivedLocal(string id)
         {
             if (string.IsNullOrWhiteSpace(id)) return null;
-            var evt = cloudEntries.FirstOrDefault(e => string.Equals(Codec.S(e, "id"), id, StringComparison.OrdinalIgnoreCase));
+            var evt = cloudEntries.FirstOrDefault(e => string.Equals(Codec.Text(e, "id"), id, StringComparison.OrdinalIgnoreCase));
             // Without a confirmed arrival the time counts as unknown, even if timestamps exist.
             if (evt == null || !Convert.ToBoolean(evt["arrivalConfirmed"])) return null;
             DateTime parsed;
@@ -123,7 +123,7 @@ namespace PokerWaitList
             // kind from ISO strings, so ToLocalTime converts correctly instead of shifting an
             // unspecified time.
             foreach (var key in new[] { "arrivedUtc", "joinedUtc" })
-                if (DateTime.TryParse(Codec.S(evt, key), null, DateTimeStyles.RoundtripKind, out parsed))
+                if (DateTime.TryParse(Codec.Text(evt, key), null, DateTimeStyles.RoundtripKind, out parsed))
                     return parsed.ToLocalTime();
             return null;
         }
@@ -192,13 +192,13 @@ namespace PokerWaitList
         public async Task<Dictionary<string, object>> LookupCompanionSuggestions(CompanionConfig config,
             string query, System.Threading.CancellationToken cancel)
         {
-            return Codec.D(await CloudApi("/address/suggest", new { query = query },
+            return Codec.JsonObject(await CloudApi("/address/suggest", new { query = query },
                 config, cancel));
         }
 
         public async Task<Dictionary<string, object>> LookupCompanionAddress(CompanionConfig config, string query)
         {
-            return Codec.D(await CloudApi("/address/resolve", new { query = query }, config));
+            return Codec.JsonObject(await CloudApi("/address/resolve", new { query = query }, config));
         }
 
         public void ReloadAfterSettings()
@@ -280,7 +280,7 @@ namespace PokerWaitList
                 if (complete && connected && (address.GeocodedFor != address.Key(config) ||
                     string.IsNullOrEmpty(config.Latitude) || string.IsNullOrEmpty(config.Longitude)))
                 {
-                    var resolved = Codec.D(await CloudApi("/address/resolve",
+                    var resolved = Codec.JsonObject(await CloudApi("/address/resolve",
                         new
                         {
                             street = config.StreetAddress,
@@ -295,14 +295,14 @@ namespace PokerWaitList
                         .ToString("R", CultureInfo.InvariantCulture);
                     config.Longitude = Convert.ToDouble(resolved["longitude"])
                         .ToString("R", CultureInfo.InvariantCulture);
-                    address.MatchedAddress = Codec.S(resolved, "matchedAddress");
+                    address.MatchedAddress = Codec.Text(resolved, "matchedAddress");
                     address.GeocodedFor = address.Key(config);
                 }
                 if (config.Enabled || cloud.Enabled || (complete && connected))
                 {
                     // The metadata is round-tripped through JSON to get a mutable dictionary, so
                     // country and postal code can be added without changing CloudMetadata.
-                    var meta = Codec.D(Codec.Json.DeserializeObject(
+                    var meta = Codec.JsonObject(Codec.Json.DeserializeObject(
                         Codec.Json.Serialize(CloudMetadata(config))));
                     meta["country"] = address.Country;
                     meta["postalCode"] = address.PostalCode;
@@ -498,7 +498,7 @@ namespace PokerWaitList
 
         public async Task<Dictionary<string, object>> LoadSavedVenueSettings(CompanionConfig connection)
         {
-            return Codec.D(await CloudApi("/settings", null, connection));
+            return Codec.JsonObject(await CloudApi("/settings", null, connection));
         }
 
         public void ApplySavedVenueSettings(CompanionConfig connection, Dictionary<string, object> saved)
@@ -522,7 +522,7 @@ namespace PokerWaitList
             if (saved.ContainsKey("games") && saved["games"] != null)
                 foreach (var g in Codec.Rows(saved["games"]))
                 {
-                    string key = Codec.S(g, "key"), name = Codec.S(g, "name"); bool visible = g.ContainsKey("visible") && g["visible"] is bool && (bool)g["visible"];
+                    string key = Codec.Text(g, "key"), name = Codec.Text(g, "name"); bool visible = g.ContainsKey("visible") && g["visible"] is bool && (bool)g["visible"];
                     int number;
                     // Keys of the form "list-1" to "list-3" map to the three built-in lists. Other
                     // numbers are ignored.

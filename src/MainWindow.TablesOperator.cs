@@ -244,16 +244,16 @@ namespace PokerWaitList
             if (!snapshot.TryGetValue("charity", out var value) || !(value is Dictionary<string, object> charity)) return;
             const DateTimeStyles utc = DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal;
             // Snapshots with a missing or unreadable timestamp are ignored.
-            if (!DateTime.TryParse(Codec.S(charity, "charityUpdatedUtc"), CultureInfo.InvariantCulture, utc, out var updated)) return;
+            if (!DateTime.TryParse(Codec.Text(charity, "charityUpdatedUtc"), CultureInfo.InvariantCulture, utc, out var updated)) return;
             // The local copy wins when it is as new or newer. A local time that can't be read
             // counts as older.
             if (DateTime.TryParse(cloud.CharityUpdatedUtc, CultureInfo.InvariantCulture, utc, out var local) && local >= updated) return;
             cloud.CharityGaming = charity.TryGetValue("charityGaming", out var gaming) && Convert.ToBoolean(gaming ?? false);
-            cloud.CharityName = Codec.S(charity, "charityName");
-            cloud.CharityLicense = Codec.S(charity, "charityLicense");
-            cloud.CharityPurpose = Codec.S(charity, "charityPurpose");
-            cloud.CharityStart = Codec.S(charity, "charityStart");
-            cloud.CharityEnd = Codec.S(charity, "charityEnd");
+            cloud.CharityName = Codec.Text(charity, "charityName");
+            cloud.CharityLicense = Codec.Text(charity, "charityLicense");
+            cloud.CharityPurpose = Codec.Text(charity, "charityPurpose");
+            cloud.CharityStart = Codec.Text(charity, "charityStart");
+            cloud.CharityEnd = Codec.Text(charity, "charityEnd");
             // The time is stored in a fixed UTC format so the next comparison parses the same way.
             cloud.CharityUpdatedUtc = updated.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
             cloud.Save();

@@ -244,7 +244,7 @@ namespace PokerWaitList
                 code.Text = "······";
                 try
                 {
-                    string v = Codec.S(Codec.D(await CloudApi("/floor-code", new Dictionary<string, object>())), "code");
+                    string v = Codec.Text(Codec.JsonObject(await CloudApi("/floor-code", new Dictionary<string, object>())), "code");
                     // A six-character code is split for reading, e.g. "123456" shows as "123-456".
                     // Codes of any other length are shown unchanged.
                     code.Text = v.Length == 6 ? v.Substring(0, 3) + "-" + v.Substring(3) : v;

@@ -30,7 +30,7 @@ namespace PokerWaitList
             // The payload goes through JSON and back into a dictionary so that logoPng can be
             // added afterwards. The wait time is clamped to 1–1440 minutes: 0 becomes 1 and 2000
             // becomes 1440.
-            var metadata = Codec.D(Codec.Json.DeserializeObject(Codec.Json.Serialize(new
+            var metadata = Codec.JsonObject(Codec.Json.DeserializeObject(Codec.Json.Serialize(new
             {
                 venueName = Convert.ToString(settings["VenueName"]),
                 phone = Convert.ToString(settings["Phone"]),
@@ -160,7 +160,7 @@ namespace PokerWaitList
                     {
                         // Do not retry a conflicting command forever; discard
                         // only that command.
-                        journal.Commands.RemoveAll(c => Codec.S(c, "requestId") == conflict.Id);
+                        journal.Commands.RemoveAll(c => Codec.Text(c, "requestId") == conflict.Id);
                         ShowCloudStatus(conflict.Message, "offline");
                         Codec.Write(JournalFile, journal);
                         // The conflicting command is already gone and the journal is saved.
@@ -174,7 +174,7 @@ namespace PokerWaitList
                 }
                 // The blocked-phone count is kept current even while a dialog
                 // is open; the lists are left alone until it closes.
-                var snapshot = Codec.D(await CloudApi("/snapshot"));
+                var snapshot = Codec.JsonObject(await CloudApi("/snapshot"));
                 cloudBlockedPhones = snapshot.ContainsKey("blockedPhones") ? Convert.ToInt32(snapshot["blockedPhones"]) : 0;
                 // The blocked count above is already stored. Returning true here counts as a
                 // successful contact without touching the lists.
@@ -227,20 +227,20 @@ namespace PokerWaitList
             var mobile = new List<string>();
             foreach (var entry in cloudEntries)
             {
-                var id = Codec.S(entry, "id"); statuses.Add(new KeyValuePair<string, string>(id, Codec.S(entry, "status")));
-                var m = Codec.S(entry, "mobile");
+                var id = Codec.Text(entry, "id"); statuses.Add(new KeyValuePair<string, string>(id, Codec.Text(entry, "status")));
+                var m = Codec.Text(entry, "mobile");
                 // The mobile flag is accepted as "True" in any letter case, or as "1".
                 if (m.Equals("True", StringComparison.OrdinalIgnoreCase) || m == "1") mobile.Add(id);
             }
             RowStatus.Replace(statuses); RowStatus.SetPhone(mobile);
             // Must Move and Table Change entries form the seated list.
-            RowStatus.SetSeatedList(cloudEntries.Where(entry => CompactGame(Codec.S(entry, "gameName"))).Select(entry => Codec.S(entry, "id")));
+            RowStatus.SetSeatedList(cloudEntries.Where(entry => CompactGame(Codec.Text(entry, "gameName"))).Select(entry => Codec.Text(entry, "id")));
             // A ready command that has not reached the server yet still
             // shows as Ready locally.
             if (journal == null) return;
             foreach (var c in journal.Commands)
             {
-                var kind = Codec.S(c, "kind"); var entryId = Codec.S(c, "entryId"); var current = RowStatus.Code(entryId);
+                var kind = Codec.Text(c, "kind"); var entryId = Codec.Text(c, "entryId"); var current = RowStatus.Code(entryId);
                 // A journaled ready command raises the row to Ready. It never lowers a row that is
                 // already further along.
                 if (kind == "ready" && current != "Ready" && current != "OnTheWay" && current != "Seating") RowStatus.Set(entryId, "Ready");
@@ -249,7 +249,7 @@ namespace PokerWaitList
 
         static string CloudName(Dictionary<string, object> e)
         {
-            var n = NameCase.StripEmoji(Codec.S(e, "displayName")).Trim();
+            var n = NameCase.StripEmoji(Codec.Text(e, "displayName")).Trim();
             return n.Length == 0 ? "Player" : n;
         }
 
@@ -267,18 +267,18 @@ namespace PokerWaitList
                     // Pending entries are awaiting approval and do not belong
                     // in the waiting lists.  They still travel through the
                     // snapshot and status screens.  Held removals stay out too.
-                    foreach (var e in cloudEntries.Where(e => Codec.S(e, "gameKey") == pair.Key && Codec.S(e, "status") != "Pending" && !IsHeldRemoval(Codec.S(e, "id"))))
+                    foreach (var e in cloudEntries.Where(e => Codec.Text(e, "gameKey") == pair.Key && Codec.Text(e, "status") != "Pending" && !IsHeldRemoval(Codec.Text(e, "id"))))
                     {
                         // ID is a 1-based position in the rebuilt table, taken from the row count
                         // before the add. The first entry gets 1, the second 2.
-                        var row = pair.Value.NewRow(); row["ID"] = pair.Value.Rows.Count + 1; row["CloudId"] = Codec.S(e, "id");
+                        var row = pair.Value.NewRow(); row["ID"] = pair.Value.Rows.Count + 1; row["CloudId"] = Codec.Text(e, "id");
                         row["Name"] = CloudName(e);
                         bool arrived = Convert.ToBoolean(e["arrivalConfirmed"]);
                         // IsHere holds the opposite of arrivalConfirmed: it is true while the
                         // person has not yet arrived. Other code reads "here" as !IsHere.
                         row["IsHere"] = !arrived;
                         // Arrived people and Must Move or Table Change entries show no join time.
-                        row["Date"] = arrived || CompactGame(Codec.S(e, "gameName")) ? "" : CloudTime(e);
+                        row["Date"] = arrived || CompactGame(Codec.Text(e, "gameName")) ? "" : CloudTime(e);
                         row["IsDeleted"] = "0"; pair.Value.Rows.Add(row);
                     }
                     // AcceptChanges marks every rebuilt row as unchanged. The rows then match the
@@ -288,8 +288,8 @@ namespace PokerWaitList
                 foreach (var table in AdditionalTables)
                 {
                     table.Players = cloudEntries
-                        .Where(e => Codec.S(e, "gameKey") == "extra-" + table.Id && Codec.S(e, "status") != "Pending" && !IsHeldRemoval(Codec.S(e, "id")))
-                        .Select(e => new AdditionalPlayer { CloudId = Codec.S(e, "id"), Name = CloudName(e), CalledIn = !Convert.ToBoolean(e["arrivalConfirmed"]), Date = Convert.ToBoolean(e["arrivalConfirmed"]) || table.IsCompact ? null : CloudTime(e) }).ToList();
+                        .Where(e => Codec.Text(e, "gameKey") == "extra-" + table.Id && Codec.Text(e, "status") != "Pending" && !IsHeldRemoval(Codec.Text(e, "id")))
+                        .Select(e => new AdditionalPlayer { CloudId = Codec.Text(e, "id"), Name = CloudName(e), CalledIn = !Convert.ToBoolean(e["arrivalConfirmed"]), Date = Convert.ToBoolean(e["arrivalConfirmed"]) || table.IsCompact ? null : CloudTime(e) }).ToList();
                 }
                 AdditionalTableStore.Save(AdditionalTables);
                 ApplyDisplayedStatus(); SyncHereClock(); bindGrids(); RefreshAdditionalPlayers();
@@ -304,7 +304,7 @@ namespace PokerWaitList
         {
             // The join time arrives in UTC.  Keeping that kind makes the
             // conversion to local time happen exactly once.
-            var joined = DateTime.Parse(Codec.S(e, "joinedUtc"), null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime();
+            var joined = DateTime.Parse(Codec.Text(e, "joinedUtc"), null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime();
             // The result is a 12-hour local time, such as 7:05 PM.
             return joined.ToString("h:mm tt");
         }
@@ -325,10 +325,10 @@ namespace PokerWaitList
         // reject.
         bool MobileJoinRequest(Dictionary<string, object> e)
         {
-            string status = Codec.S(e, "status");
+            string status = Codec.Text(e, "status");
             if (status != "Pending" && status != "Waiting" && status != "Ready" && status != "OnTheWay") return false;
-            if (!RemoteList(cloud, Codec.S(e, "gameName"))) return false;
-            var mobile = Codec.S(e, "mobile");
+            if (!RemoteList(cloud, Codec.Text(e, "gameName"))) return false;
+            var mobile = Codec.Text(e, "mobile");
             return mobile.Equals("True", StringComparison.OrdinalIgnoreCase) || mobile == "1";
         }
 
@@ -341,18 +341,18 @@ namespace PokerWaitList
             var panel = new StackPanel { Margin = new Thickness(18) }; w.Content = new ScrollViewer { Content = panel };
             foreach (var e in cloudEntries.Where(MobileJoinRequest))
             {
-                panel.Children.Add(new TextBlock { Text = Codec.S(e, "displayName") + " · " + Codec.S(e, "gameName") + " · " + Codec.S(e, "status"), Margin = new Thickness(0, 12, 0, 4) });
+                panel.Children.Add(new TextBlock { Text = Codec.Text(e, "displayName") + " · " + Codec.Text(e, "gameName") + " · " + Codec.Text(e, "status"), Margin = new Thickness(0, 12, 0, 4) });
                 // Pending entries get Approve and Reject. Entries already in a list get only
                 // Available.
-                var commands = Codec.S(e, "status") == "Pending" ? new[] { "approve", "reject" } : new[] { "ready" };
+                var commands = Codec.Text(e, "status") == "Pending" ? new[] { "approve", "reject" } : new[] { "ready" };
                 foreach (string command in commands)
                 {
                     var b = new Button { Content = command == "ready" ? "Available" : command == "approve" ? "Approve" : "Reject", Margin = new Thickness(3) };
-                    panel.Children.Add(b); b.Click += async delegate { await SendOperatorCommand(w, command, Codec.S(e, "id")); };
+                    panel.Children.Add(b); b.Click += async delegate { await SendOperatorCommand(w, command, Codec.Text(e, "id")); };
                 }
                 var block = new Button { Content = "Block", Margin = new Thickness(3), ToolTip = "Remove this person and stop their phone from joining your lists" };
                 panel.Children.Add(block);
-                block.Click += async delegate { var result = new ConfirmWindow { Owner = w, Message = ParticipantTerms.Format("Remove this participant from the venue queue and block their phone from joining again?") }; if (result.ShowDialog() == true) await SendOperatorCommand(w, "block", Codec.S(e, "id")); };
+                block.Click += async delegate { var result = new ConfirmWindow { Owner = w, Message = ParticipantTerms.Format("Remove this participant from the venue queue and block their phone from joining again?") }; if (result.ShowDialog() == true) await SendOperatorCommand(w, "block", Codec.Text(e, "id")); };
             }
             CompanionWindowStyle.Apply(w);
             w.ShowDialog();
@@ -364,7 +364,7 @@ namespace PokerWaitList
         {
             if (cloud == null || !cloud.Enabled) throw new Exception(ParticipantTerms.Format("Enable the player companion first."));
             // Loading the block list also refreshes the blocked count that the settings show.
-            var rows = Codec.Rows(Codec.D(await CloudApi("/blocks"))["players"]).ToList();
+            var rows = Codec.Rows(Codec.JsonObject(await CloudApi("/blocks"))["players"]).ToList();
             cloudBlockedPhones = rows.Count;           // Keep the setting status current.
             return rows;
         }
@@ -426,7 +426,7 @@ namespace PokerWaitList
         int NotePhoneRequests()
         {
             var r = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var e in cloudEntries) if (Codec.S(e, "status") == "Pending" && MobileJoinRequest(e)) r.Add(Codec.S(e, "id"));
+            foreach (var e in cloudEntries) if (Codec.Text(e, "status") == "Pending" && MobileJoinRequest(e)) r.Add(Codec.Text(e, "id"));
             // The sound plays at most once per poll, and only for ids not seen on the previous
             // poll. The first poll after start sets the baseline silently because the earlier set
             // is still null.
@@ -450,9 +450,9 @@ namespace PokerWaitList
         bool PhonePlayer(string id)
         {
             if (string.IsNullOrWhiteSpace(id)) return false;
-            var entry = cloudEntries.FirstOrDefault(e => string.Equals(Codec.S(e, "id"), id, StringComparison.OrdinalIgnoreCase));
+            var entry = cloudEntries.FirstOrDefault(e => string.Equals(Codec.Text(e, "id"), id, StringComparison.OrdinalIgnoreCase));
             if (entry == null) return false;
-            var mobile = Codec.S(entry, "mobile");
+            var mobile = Codec.Text(entry, "mobile");
             return mobile.Equals("True", StringComparison.OrdinalIgnoreCase) || mobile == "1";
         }
 

@@ -367,8 +367,8 @@ namespace PokerWaitList {
       // A locally offered code takes precedence over the last confirmed queue.
       if (issuedClaimCodes.TryGetValue(id, out offered)) return offered;
       Dictionary<string, object> entry = cloudEntries.FirstOrDefault(
-        e => string.Equals(Codec.S(e, "id"), id, StringComparison.OrdinalIgnoreCase));
-      string code = entry == null ? "" : Codec.S(entry, "claimCode");
+        e => string.Equals(Codec.Text(e, "id"), id, StringComparison.OrdinalIgnoreCase));
+      string code = entry == null ? "" : Codec.Text(entry, "claimCode");
       // Only a six-character code counts. An empty or other-length value yields null.
       return code.Length == 6 ? code : null;
     }
@@ -382,7 +382,7 @@ namespace PokerWaitList {
       // the queue.
       issuedClaimCodes[id] = code;
       Dictionary<string, object> queued = journal.Commands.FirstOrDefault(
-        c => Codec.S(c, "kind") == "add" && string.Equals(Codec.S(c, "entryId"), id, StringComparison.OrdinalIgnoreCase));
+        c => Codec.Text(c, "kind") == "add" && string.Equals(Codec.Text(c, "entryId"), id, StringComparison.OrdinalIgnoreCase));
       // Patching the queued add avoids a second command for an entry the service has not created
       // yet.
       if (queued != null) { queued["claimCode"] = code; Codec.Write(JournalFile, journal); return; }
@@ -473,17 +473,17 @@ namespace PokerWaitList {
           request.Content = new StringContent(Codec.Json.Serialize(body), Encoding.UTF8, "application/json");
         using (HttpResponseMessage response = await cloudHttp.SendAsync(request, cancellation)) {
           string text = await response.Content.ReadAsStringAsync();
-          Dictionary<string, object> result = Codec.D(Codec.Json.DeserializeObject(text));
+          Dictionary<string, object> result = Codec.JsonObject(Codec.Json.DeserializeObject(text));
           if (!response.IsSuccessStatusCode) {
             // A 409 carrying a conflictCommandId becomes a CloudConflict so the caller can tell
             // which queued command the service rejected. Any other failure becomes a plain
             // exception with the service's message.
             if (response.StatusCode == HttpStatusCode.Conflict && result.ContainsKey("conflictCommandId") && result["conflictCommandId"] != null)
-              throw new CloudConflict(Codec.S(result, "message"), Codec.S(result, "conflictCommandId"));
-            throw new Exception(Codec.S(result, "message"));
+              throw new CloudConflict(Codec.Text(result, "message"), Codec.Text(result, "conflictCommandId"));
+            throw new Exception(Codec.Text(result, "message"));
           }
           // Records which logo went to which url and venue pair, only after a successful response.
-          if (path == "/settings" && body is Dictionary<string, object> settings && settings.ContainsKey("logoPng")) { cloudLogoPublished = Codec.S(settings, "logoPng"); cloudLogoPublishedKey = active.Url + "|" + active.VenueId; }
+          if (path == "/settings" && body is Dictionary<string, object> settings && settings.ContainsKey("logoPng")) { cloudLogoPublished = Codec.Text(settings, "logoPng"); cloudLogoPublishedKey = active.Url + "|" + active.VenueId; }
           return result;
         }
       }
